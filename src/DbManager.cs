@@ -76,7 +76,7 @@ namespace DbManager.DbOperatons
             {
                 db.Database.ExecuteSqlCommand("UPDATE Payment SET Paid = Paid + (SELECT SUM(Amount) FROM PaymentLedgerEntry WHERE Processed = 0 AND PaymentId = Payment.Id) WHERE Id IN (SELECT PaymentId FROM PaymentLedgerEntry WHERE Processed = 0); " +
                     "UPDATE PaymentLedgerEntry SET Processed = 1 WHERE Processed = 0 AND PaymentId IN (SELECT Id FROM Payment)");
-                bool found = !db.Database.SqlQuery<long>("SELECT 1 FROM PaymentLedgerEntry WHERE Processed = 0").Any();
+                bool found = !db.Database.SqlQuery<long>("SELECT 1 FROM PaymentLedgerEntry WHERE Processed = 0 AND PaymentId NOT IN (SELECT Id FROM Payment)").Any();
                 return new ResultModel { Result = found, MessageCode = found ? MessageCode.Success : MessageCode.PaymentNotFound };
             }
         }
