@@ -36,7 +36,7 @@ namespace Server.SF_PaymentManager
             // Must set _dbPayment before the loop starts, since the loop uses it.
             DbManager.DbManager.Instance(out _dbPayment, out _dbServerConfig);
             _serverConfig = _dbServerConfig.GetServerConfig();
-            processPaymentLeadgerEntry();
+            processPaymentLedgerEntry();
         }
 
         protected override void IncomingMsg(MsgModels msg)
@@ -60,8 +60,8 @@ namespace Server.SF_PaymentManager
             
         }
 
-        #region ProcessPaymentLeadgerEntry
-        private void processPaymentLeadgerEntry()
+        #region ProcessPaymentLedgerEntry
+        private void processPaymentLedgerEntry()
         {
             // OnStartup returns without waiting for this loop.
             Task.Run(() =>
