@@ -74,11 +74,11 @@ namespace Server.SF_PaymentManager
                         Common.GlobalProperties.GlobalServerProperty trS = Common.GlobalProperties.GlobalServerProperty.Instance();
                         if (trS.InMaintenance == false)
                         {
-                            var resCheckPayment = _dbPayment.ProcessPaymentLedgerEntry();
+                            var resLedgerEntry = _dbPayment.ProcessPaymentLedgerEntry();
                             // A failed ledger pass is only logged; CheckPayment below still runs.
-                            if (!resCheckPayment.Result)
+                            if (!resLedgerEntry.Result)
                             {
-                                Logger.Error(md.GetMessage(resCheckPayment.MessageCode.ToInt()), 1000);
+                                Logger.Error(md.GetMessage(resLedgerEntry.MessageCode.ToInt()), 1000);
                             }
 
 
