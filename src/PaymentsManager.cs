@@ -43,7 +43,7 @@ namespace Server.SF_PaymentManager
         {
             // Only subtype 200 events carrying a ServerConfigModel replace the settings; other
             // messages are ignored.
-            if (msg.MsgType == Common.Enum.MsgType.Event && (int)msg.MsgSubType == 200 && msg.TryGetModel<ServerConfigModel>(out ServerConfigModel resServerConfig))
+            if (msg.MsgType == Common.Enum.MsgType.Event && msg.MsgSubType == 200 && msg.TryGetModel<ServerConfigModel>(out ServerConfigModel resServerConfig))
             {
                 _serverConfig = resServerConfig;
             }            
