@@ -71,8 +71,7 @@ namespace Server.SF_PaymentManager
                 {
                     try
                     {
-                        Common.GlobalProperties.GlobalServerProperty trS = Common.GlobalProperties.GlobalServerProperty.Instance();
-                        if (trS.InMaintenance == false)
+                        if (Common.GlobalProperties.GlobalServerProperty.Instance().InMaintenance == false)
                         {
                             var resLedgerEntry = _dbPayment.ProcessPaymentLedgerEntry();
                             // A failed ledger pass is only logged; CheckPayment below still runs.
