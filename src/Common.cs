@@ -65,7 +65,7 @@ namespace Common.Helper
 
 namespace Common.Helper.Extention
 {
-    public static class EnumExtention
+    public static class EnumExtension
     {
         public static int ToInt(this System.Enum value)
         {
